@@ -213,8 +213,7 @@ namespace HelloObject
             get { return intArray; }
             set
             {
-                // Formatting an int[] prints its type name, not its elements.
-                Log(Level.Info, string.Format("IntArray set.  Value = {0}", value));
+                Log(Level.Info, string.Format("IntArray set.  Value = {0}", string.Join(", ", value)));
                 lock (this)
                 {
                     // This compares array references, not contents. A new array with the same
