@@ -280,11 +280,10 @@ namespace HelloObject
                 {
                     //Example of firing event
                     string value = "Hello World!!!";
-                    // The null check and the call read the field twice. A remove on another thread
-                    // between them could leave it null.
-                    if (helloEvent != null)
+                    HelloEventDelegate onEvent = helloEvent;
+                    if (onEvent != null)
                     {
-                        helloEvent(value, helloVariable, index);
+                        onEvent(value, helloVariable, index);
                     }
 
                     //Example of firing subscriptions.  Parameter count and types must match "HelloEventDelegate" since "HelloEvent" was subscribed to it.
