@@ -213,7 +213,7 @@ namespace HelloObject
             get { return intArray; }
             set
             {
-                Log(Level.Info, string.Format("IntArray set.  Value = {0}", string.Join(", ", value)));
+                Log(Level.Info, string.Format("IntArray set.  Value = {0}", string.Join(", ", value ?? new int[0])));
                 lock (this)
                 {
                     // This compares array references, not contents. A new array with the same

@@ -92,6 +92,9 @@ namespace HelloObject.Tests
             Assert.Equal(new[] { "[Variable] HelloDateTimeVariable = \"2026-01-02T03:04:05Z\"" }, Lines("[Variable] HelloDateTimeVariable"));
             Assert.Equal(new[] { "[Variable] IntArray = [4,5]" }, Lines("[Variable] IntArray"));
             Assert.Equal(2, Lines("[Info] IntArray set.  Value = 4, 5").Length);
+
+            hello.IntArray = null;
+            Assert.Null(hello.IntArray);
         }
 
         [Fact]
