@@ -249,7 +249,7 @@ namespace HelloObject
                 {
                     onEvent = helloEvent;
                     newonEvent = (HelloEventDelegate)Delegate.Combine(onEvent, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref helloEvent, newonEvent, onEvent) != onEvent);
+                } while (Interlocked.CompareExchange(ref helloEvent, newonEvent, onEvent) != onEvent);
             }
             remove
             {
@@ -261,7 +261,7 @@ namespace HelloObject
                 {
                     onEvent = helloEvent;
                     newonEvent = (HelloEventDelegate)Delegate.Remove(onEvent, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref helloEvent, newonEvent, onEvent) != onEvent);
+                } while (Interlocked.CompareExchange(ref helloEvent, newonEvent, onEvent) != onEvent);
             }
         }
 
@@ -300,7 +300,7 @@ namespace HelloObject
             }
             catch (Exception e)
             {
-                Log(US.OpenServer.Level.Error, e.Message);
+                Log(Level.Error, e.Message);
             }
         }
 
@@ -324,7 +324,7 @@ namespace HelloObject
             }
             catch (Exception e)
             {
-                Log(US.OpenServer.Level.Error, e.Message);
+                Log(Level.Error, e.Message);
             }
         }
     }
